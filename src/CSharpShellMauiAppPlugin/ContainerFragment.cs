@@ -2,7 +2,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using AndroidX.Fragment.App;
-using ARM;
 using System.ComponentModel;
 using View = Android.Views.View;
 using LayoutParams = Android.Views.ViewGroup.LayoutParams;

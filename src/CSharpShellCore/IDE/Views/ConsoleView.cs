@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using Android.Content;
 using Android.Graphics;
-using Android.Graphics.Fonts;
 using Android.OS;
 using Android.Runtime;
 using Android.Text;
