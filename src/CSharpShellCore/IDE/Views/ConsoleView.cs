@@ -225,7 +225,7 @@ public partial class ConsoleView : AppCompatEditText {
         if (interceptKey) {
           // Remove the intercepted char
           Post(() => {
-            EditableText.Delete(ReadingStartIndex, ReadingStartIndex);
+            EditableText.Delete(ReadingStartIndex, ReadingStartIndex + 1);
           });
 
           NotifyReadFinished();
@@ -388,8 +388,8 @@ public partial class ConsoleView : AppCompatEditText {
 
     public bool OnPrepareActionMode(ActionMode? mode, IMenu? menu) {
       try {
-        menu!.GetItem(Android.Resource.Id.Paste)!.SetVisible(ShouldShowPasteAndCut);
-        menu!.GetItem(Android.Resource.Id.Cut)!.SetVisible(ShouldShowPasteAndCut);
+        menu!.FindItem(Android.Resource.Id.Paste)!.SetVisible(ShouldShowPasteAndCut);
+        menu!.FindItem(Android.Resource.Id.Cut)!.SetVisible(ShouldShowPasteAndCut);
       }
       catch { }
 
