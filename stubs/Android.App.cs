@@ -38,8 +38,6 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
-        public Intent(string package) => Package = package;
-        public string Package { get; }
         public ActivityFlags Flags { get; private set; }
 
         public Intent AddFlags(ActivityFlags flags)
@@ -63,7 +61,7 @@ namespace Android.Content.PM
     public class PackageManager : Java.Lang.Object
     {
         public Intent? GetLaunchIntentForPackage(string packageName) =>
-            packageName == Android.App.Application.Context.PackageName ? new Intent(packageName) : null;
+            packageName == Android.App.Application.Context.PackageName ? new Intent() : null;
     }
 }
 
@@ -183,9 +181,6 @@ namespace Android.App
 
     public class PendingIntent : Java.Lang.Object
     {
-        internal readonly Intent Intent;
-        PendingIntent(Intent intent) => Intent = intent;
-
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new(intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new();
     }
 }

@@ -139,7 +139,7 @@ namespace Android.Views
     }
 
     [Flags]
-    public enum GravityFlags { Top = 48, Bottom = 80 }
+    public enum GravityFlags { Top = 48 }
 
     public enum KeyEventActions { Down = 0, Up = 1 }
 

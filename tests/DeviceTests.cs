@@ -39,7 +39,7 @@ public class DeviceTests
         if (!device.WaitForExit(60_000))
             device.Kill(true);
         var text = output.Result;
-        return (device.ExitCode, text, text[(text.LastIndexOf(ScreenMark) + ScreenMark.Length)..]);
+        return (device.ExitCode, text, text[(text.LastIndexOf(ScreenMark) is var at and >= 0 ? at + ScreenMark.Length : text.Length)..]);
     }
 
     [Fact]
@@ -94,6 +94,17 @@ public class DeviceTests
 
         Assert.Contains("Sample MAUI app\nHello from MAUI", screen);
         Assert.DoesNotContain("[Load program]", screen);
+    }
+
+    [Fact]
+    public void ProgramWithoutTheSettingCrashesWithNoLogNorNotification()
+    {
+        var data = NewFolder();
+
+        var (exitCode, output, _) = Run(Apk("Hello", "Hello"), data, "Eve\n");
+        Assert.NotEqual(0, exitCode);
+        Assert.DoesNotContain("notification:", output);
+        Assert.False(File.Exists(Path.Combine(data, "crashlog.txt")));
     }
 
     [Theory]

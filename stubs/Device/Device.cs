@@ -31,7 +31,7 @@ public static class Phone
             while (!Take(line))
                 Settle();
 
-        Settle(1000);
+        Settle(2000);
         ShowScreen(Render());
         Environment.Exit(0);
     }
