@@ -33,13 +33,19 @@ public class ConsoleViewTests
         return view;
     }
 
-    static T Read<T>(ConsoleView view, Func<T> read, string? typed = null)
+    /// <summary>Starts a read on a thread of its own, as a program's, and waits until the view has settled into reading.</summary>
+    static Task<T> StartReading<T>(ConsoleView view, Func<T> read)
     {
         var reading = Task.Run(read);
         Assert.True(SpinWait.SpinUntil(() => view.IsReading, 10_000));
         Phone.Settle();
-        if (typed != null)
-            Assert.True(SpinWait.SpinUntil(() => Phone.Take(typed), 10_000));
+        return reading;
+    }
+
+    /// <summary>The device's keyboard types the line; the read's result.</summary>
+    static T Type<T>(Task<T> reading, string line)
+    {
+        Assert.True(SpinWait.SpinUntil(() => Phone.Take(line), 10_000));
         Assert.True(reading.Wait(10_000));
         return reading.Result;
     }
@@ -78,26 +84,20 @@ public class ConsoleViewTests
     {
         var view = NewConsole();
         view.Write("> ");
-        var line = Task.Run(view.ReadLine);
-        Assert.True(SpinWait.SpinUntil(() => view.IsReading, 10_000));
-        Phone.Settle();
+        var line = StartReading(view, view.ReadLine);
         OnMain(() => view.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, Keycode.Del)));
         OnMain(() => view.OnCreateInputConnection(new EditorInfo())!.DeleteSurroundingText(1, 0));
         Assert.Equal("> ", view.Text);
-        Assert.True(SpinWait.SpinUntil(() => Phone.Take("hi"), 10_000));
-        Assert.Equal("hi", line.Result);
+        Assert.Equal("hi", Type(line, "hi"));
 
-        Assert.Equal('x', Read(view, view.Read, "x"));
-        Assert.Equal('k', Read(view, () => view.ReadKey(false), "k"));
-        Assert.Equal('s', Read(view, () => view.ReadKey(true), "s"));
+        Assert.Equal('x', Type(StartReading(view, view.Read), "x"));
+        Assert.Equal('k', Type(StartReading(view, () => view.ReadKey(false)), "k"));
+        Assert.Equal('s', Type(StartReading(view, () => view.ReadKey(true)), "s"));
         Phone.Settle();
         Assert.Equal("> hi\nxk", view.Text);
 
-        var key = new KeyEvent(0, 0, KeyEventActions.Down, Keycode.A, 0, MetaKeyStates.ShiftOn | MetaKeyStates.CtrlOn);
-        var pressed = Task.Run(() => view.ReadKey(true));
-        Assert.True(SpinWait.SpinUntil(() => view.IsReading, 10_000));
-        Phone.Settle();
-        OnMain(() => view.DispatchKeyEvent(key));
+        var pressed = StartReading(view, () => view.ReadKey(true));
+        OnMain(() => view.DispatchKeyEvent(new KeyEvent(0, 0, KeyEventActions.Down, Keycode.A, 0, MetaKeyStates.ShiftOn | MetaKeyStates.CtrlOn)));
         Assert.Equal('A', pressed.Result);
         Assert.Equal((true, true, false), (view.WasShiftPressed, view.WasCtrlPressed, view.WasAltPressed));
 
@@ -140,11 +140,8 @@ public class ConsoleViewTests
         }
 
         Assert.Equal([true, true], PasteAndCut());
-        var line = Task.Run(view.ReadLine);
-        Assert.True(SpinWait.SpinUntil(() => view.IsReading, 10_000));
-        Phone.Settle();
+        var line = StartReading(view, view.ReadLine);
         Assert.Equal([false, false], PasteAndCut());
-        Assert.True(SpinWait.SpinUntil(() => Phone.Take(""), 10_000));
-        Assert.Equal("", line.Result);
+        Assert.Equal("", Type(line, ""));
     }
 }

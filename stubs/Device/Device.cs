@@ -28,8 +28,7 @@ public static class Phone
 
         Boot(Option("--apk", AppContext.BaseDirectory), Option("--data", Path.Combine(Path.GetTempPath(), "csharpshell-device-data")), int.Parse(Option("--sdk", "34")));
         for (var line = input.ReadLine(); line != null; line = input.ReadLine())
-            while (!Take(line))
-                Settle();
+            SpinWait.SpinUntil(() => Take(line));
 
         Settle(2000);
         ShowScreen(Render());
