@@ -9,6 +9,9 @@ using Microsoft.Maui.ApplicationModel;
 using Xunit;
 using Color = Android.Graphics.Color;
 
+// The device's child processes load the machine; the keyboard's typing here waits for the app to settle, so run alone
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// C# Shell's console: a ConsoleView inside ContainerFragment on the device's looper, its public members called from
 /// the test's thread as a program's are, the device's keyboard typing where a person would.
