@@ -51,13 +51,17 @@ namespace Android.Content
     {
         public void TakePersistableUriPermission(Android.Net.Uri uri, ActivityFlags modeFlags) { }
 
+        // As Android's InputStreamInvoker, the stream can't seek
         public Stream OpenInputStream(Android.Net.Uri uri) =>
-            uri.Scheme == "file" ? File.OpenRead(uri.Path!) : throw new Java.IO.FileNotFoundException("No content provider: " + uri);
+            uri.Scheme == "file" ? System.IO.Pipelines.PipeReader.Create(File.OpenRead(uri.Path!)).AsStream() : throw new Java.IO.FileNotFoundException("No content provider: " + uri);
     }
 }
 
 namespace Android.Content.PM
 {
+    [Flags]
+    public enum ConfigChanges { Orientation = 0x80, ScreenLayout = 0x100, UiMode = 0x200, ScreenSize = 0x400, SmallestScreenSize = 0x800, Density = 0x1000 }
+
     public class PackageManager : Java.Lang.Object
     {
         public Intent? GetLaunchIntentForPackage(string packageName) =>
@@ -107,6 +111,7 @@ namespace Android.App
     public sealed class ActivityAttribute : Attribute
     {
         public bool MainLauncher { get; set; }
+        public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
     }
 
     public class Application : Context

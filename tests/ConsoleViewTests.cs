@@ -80,6 +80,9 @@ public class ConsoleViewTests
 
         view.Clear();
         Assert.Equal("", view.Text);
+        view.QueueWrite("x");
+        view.WaitForWrite();
+        Assert.Equal("x", view.Text);
     }
 
     [Fact]
@@ -124,6 +127,9 @@ public class ConsoleViewTests
         view.CursorTop = 0;
         view.Write("Z");
         Assert.Equal("abZ\ncd\n\n Y  X", view.Text);
+        view.SetCursorPosition(3, 3);
+        view.Write("ab");
+        Assert.Equal("abZ\ncd\n\n Y ab", view.Text);
 
         Assert.Equal((102, 91), (view.WindowWidth, view.WindowHeight));
         view.SetWindowSize(40, 10);

@@ -54,7 +54,7 @@ public class DeviceTests
     }
 
     [Fact]
-    public void LoadProgramRunsThePickedDllInTheConsoleAndACancelledPickLeavesThePage()
+    public void LoadProgramRunsThePickedDllInTheConsoleAndACancelledOrFailedPickLeavesThePage()
     {
         var apk = Apk(null, "Greeter");
 
@@ -64,6 +64,10 @@ public class DeviceTests
 
         (_, output, screen) = Run(apk, NewFolder(), "Load program\n\n");
         Assert.Contains("Pick your dll/exe", output);
+        Assert.Contains("[Load program]", screen);
+
+        (_, output, screen) = Run(apk, NewFolder(), $"Load program\n{Path.Combine(Samples, "../Hello/Program.cs")}\n");
+        Assert.Contains("toast: Bad IL format.", output);
         Assert.Contains("[Load program]", screen);
     }
 

@@ -23,8 +23,9 @@ internal static class AppSettings
         if (input == null) throw new ArgumentNullException(nameof(input));
         if (input == "") throw new ArgumentException($"{nameof(input)} cannot be empty", nameof(input));
 
-        while (int.TryParse(input[0].ToString(), out int _) && input.Length > 0)
+        while (input.Length > 0 && int.TryParse(input[0].ToString(), out int _))
             input = input.Substring(1);
+        if (input == "") throw new ArgumentException($"{nameof(input)} cannot be only digits", nameof(input));
 
         var s = input.First().ToString().ToUpper() + input.Substring(1);
         return s.Trim().Replace(" ", "_");

@@ -1,13 +1,15 @@
 using System.Reflection;
 using System.Text;
 using Android.App;
+using Android.Content.PM;
 using Android.OS;
 using CSharpShellCore.IDE.Views;
 using Microsoft.Maui;
 
 namespace CSharpShellMauiAppPlugin;
 
-[Activity(MainLauncher = true)]
+// The configuration changes that MAUI handles itself: a rotation doesn't recreate the activity and start Main again
+[Activity(MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density)]
 public class MainActivity : MauiAppCompatActivity
 {
     public static MainActivity Instance { get; private set; }

@@ -260,7 +260,12 @@ public class MainApplication : MauiApplication
         {
             if (stream == null)
                 return null;
-            return System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromStream(stream);
+            using (var memoryStream = new MemoryStream())
+            {
+                stream.CopyTo(memoryStream);
+                memoryStream.Position = 0;
+                return System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromStream(memoryStream);
+            }
         }
         catch (System.Exception)
         {
@@ -340,7 +345,7 @@ public class MainApplication : MauiApplication
 
 
                         using (var fs = ContentResolver.OpenInputStream(documentFile.Uri))
-                            return System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromStream(fs);
+                            return TryLoadAssemblyFromStream(fs);
                     }
                 }
             }

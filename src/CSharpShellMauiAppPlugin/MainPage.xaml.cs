@@ -39,6 +39,6 @@ public partial class MainPage
             MainApplication.Instance.MainMethod = MainApplication.Instance.CreateProgramMainFromAssembly(reference);
 
             MainThread.BeginInvokeOnMainThread(() => ((dynamic)Platform.CurrentActivity!).TryRunMain());
-        });
+        }).ContinueWith(t => Toaster.Show(t.Exception!.GetBaseException().Message, Android.Widget.ToastLength.Long), TaskContinuationOptions.OnlyOnFaulted);
     }
 }

@@ -1051,6 +1051,8 @@ public partial class ConsoleView : AppCompatEditText {
           while (queue.TryDequeue(out var text)) {
             ProcessText(text);
           }
+
+          mre.Set();
         }
       }
       else {
@@ -1059,6 +1061,8 @@ public partial class ConsoleView : AppCompatEditText {
             while (queue.TryDequeue(out var text)) {
               ProcessText(text);
             }
+
+            mre.Set();
           }
         }).Wait();
       }
@@ -1087,7 +1091,10 @@ public partial class ConsoleView : AppCompatEditText {
       return;
     }
 
-    queue.Enqueue(text);
+    lock (queue) {
+      queue.Enqueue(text);
+      mre.Reset();
+    }
 
     if (!QueueTimer.Enabled) {
       QueueTimer.Enabled = true;
@@ -1110,7 +1117,10 @@ public partial class ConsoleView : AppCompatEditText {
       return;
     }
 
-    queue.Enqueue(text + "\n");
+    lock (queue) {
+      queue.Enqueue(text + "\n");
+      mre.Reset();
+    }
 
     if (!QueueTimer.Enabled) {
       QueueTimer.Enabled = true;
@@ -1236,7 +1246,7 @@ public partial class ConsoleView : AppCompatEditText {
 
       customize = true;
     }
-    else if (end < editableTextLength) {
+    else if (end <= editableTextLength) {
       // Replace
 
       customize = true;
