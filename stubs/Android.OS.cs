@@ -43,7 +43,7 @@ namespace Android.Runtime
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { N = 24, NMr1 = 25, O = 26 }
+    public enum BuildVersionCodes { N = 24, NMr1 = 25, O = 26, Q = 29 }
 
     public static class Build
     {

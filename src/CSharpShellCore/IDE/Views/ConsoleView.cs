@@ -259,7 +259,7 @@ public partial class ConsoleView : AppCompatEditText {
   }
 
   public override void SetTextCursorDrawable(int textCursorDrawable) {
-    if ((int)Build.VERSION.SdkInt >= 29) {
+    if (Build.VERSION.SdkInt >= BuildVersionCodes.Q) {
       base.SetTextCursorDrawable(textCursorDrawable);
       return;
     }
@@ -314,29 +314,19 @@ public partial class ConsoleView : AppCompatEditText {
           Post(InitFont);
         });
 
-        var textSelectable = IsTextSelectable;
-
         return;
       }
 
       Post(() => {
-        var t = MovementMethod;
-
         try {
           InputType = (InputTypes.ClassText | InputTypes.TextFlagMultiLine | InputTypes.TextFlagNoSuggestions);
         }
         catch (System.Exception) { }
 
-        t = MovementMethod;
-
-        t = MovementMethod;
-
         try {
           SetSingleLine(false);
         }
         catch { }
-
-        t = MovementMethod;
 
         SetTextCursorDrawable(CursorDrawableResId);
 
@@ -346,20 +336,12 @@ public partial class ConsoleView : AppCompatEditText {
         }
         catch { }
 
-        t = MovementMethod;
-
         SetCursorVisible(true);
-
-        t = MovementMethod;
 
         try {
           ((CustomActionModeCallback)CustomInsertionActionModeCallback).ShouldShowPasteAndCut = false;
         }
         catch { }
-
-        t = MovementMethod;
-
-        var textSelectable = IsTextSelectable;
 
         Post(InitFont);
       });
@@ -410,15 +392,12 @@ public partial class ConsoleView : AppCompatEditText {
   public int WindowWidth {
     get {
       if (MainThread.IsMainThread) {
-        var res = Width / GetFontSize().width;
-        return res;
+        return Width / GetFontSize().width;
       }
       else {
-        var res = MainThread.InvokeOnMainThreadAsync(() => {
+        return MainThread.InvokeOnMainThreadAsync(() => {
           return Width / GetFontSize().width;
         }).Result;
-
-        return res;
       }
     }
   }
@@ -426,16 +405,12 @@ public partial class ConsoleView : AppCompatEditText {
   public int WindowHeight {
     get {
       if (MainThread.IsMainThread) {
-        var res = ((Android.Views.View)Parent!).Height / GetFontSize().height;
-        return res;
-
+        return ((Android.Views.View)Parent!).Height / GetFontSize().height;
       }
       else {
-        var res = MainThread.InvokeOnMainThreadAsync(() => {
+        return MainThread.InvokeOnMainThreadAsync(() => {
           return ((Android.Views.View)Parent!).Height / GetFontSize().height;
         }).Result;
-
-        return res;
       }
     }
   }
@@ -524,13 +499,13 @@ public partial class ConsoleView : AppCompatEditText {
         // If getting from position throw, count line/col manually 
         {
           var col = 0;
-          int que = 0;
+          int curline = 0;
           for (int i = 0; i < text.Length; ++i) {
             if (text[i] == '\n') {
-              que++;
+              curline++;
             }
 
-            if (que == line) {
+            if (curline == line) {
               for (int j = i; j < text.Length; j++) {
                 if (j == pos) {
                   return j - i;
@@ -940,7 +915,7 @@ public partial class ConsoleView : AppCompatEditText {
     if (IsReading) {
       if (readLineMode && e!.Action == KeyEventActions.Down) {
         // Listen for <enter>
-        if (e.KeyCode == Keycode.Enter || (int)e.KeyCode == (int)Keycode.NumpadEnter) {
+        if (e.KeyCode == Keycode.Enter || e.KeyCode == Keycode.NumpadEnter) {
           readLineResult = EditableText.SubSequence(ReadingStartIndex, CursorPosition);
 
           // Add the ending newline char
@@ -1384,11 +1359,11 @@ public partial class ConsoleView : AppCompatEditText {
     ProcessWriteQueue();
 
     if (MainThread.IsMainThread) {
-      Clear_priv();
+      ClearPrivate();
     }
     else {
       MainThread.InvokeOnMainThreadAsync(() => {
-        Clear_priv();
+        ClearPrivate();
       }).Wait();
     }
   }
@@ -1439,7 +1414,7 @@ public partial class ConsoleView : AppCompatEditText {
     }
   }
 
-  private void Clear_priv() {
+  private void ClearPrivate() {
     IsReading = IsEditable = false;
 
     writesSinceLastForcedWait = 0;
