@@ -36,7 +36,7 @@ public class ContainerFragment : Fragment
     {
         ContainerView = view;
         Container?.RemoveAllViews();
-        Container?.AddView(view, layoutParams == null ? new LinearLayout.LayoutParams(-1, -1) : layoutParams);
+        Container?.AddView(view, layoutParams == null ? new LinearLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent) : layoutParams);
 
         containerViewLayoutParams = layoutParams;
     }
@@ -49,7 +49,7 @@ public class ContainerFragment : Fragment
         if (ContainerView != null)
         {
             Container.RemoveAllViews();
-            Container.AddView(ContainerView, containerViewLayoutParams == null ? new LinearLayout.LayoutParams(-1, -1) : containerViewLayoutParams);
+            Container.AddView(ContainerView, containerViewLayoutParams == null ? new LinearLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent) : containerViewLayoutParams);
         }
 
 

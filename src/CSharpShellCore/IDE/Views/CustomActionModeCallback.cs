@@ -15,8 +15,8 @@ class CustomActionModeCallback : Java.Lang.Object, ActionMode.ICallback
     {
         try
         {
-            menu.FindItem(16908322).SetVisible(ShouldShowPasteAndCut);
-            menu.FindItem(16908320).SetVisible(ShouldShowPasteAndCut);
+            menu.FindItem(Android.Resource.Id.Paste).SetVisible(ShouldShowPasteAndCut);
+            menu.FindItem(Android.Resource.Id.Cut).SetVisible(ShouldShowPasteAndCut);
         }
         catch { }
 
