@@ -65,6 +65,6 @@ internal static class AppSettings
         if (GeneratedType is null) return default(T) == null || !default(T)!.Equals(0) ? default(T)! : defValue;
         var f = GeneratedType.GetField(name, BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
         object? value = f.GetValue(null);
-        return value == null || value.Equals(0) ? defValue : (T)Convert.ChangeType(value, typeof(T)); ;
+        return value == null || value.Equals(0) ? defValue : (T)Convert.ChangeType(value, typeof(T));
     }
 }

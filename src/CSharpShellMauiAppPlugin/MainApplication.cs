@@ -206,8 +206,8 @@ public class MainApplication : MauiApplication
         string assemblyName = args.Name;
         try
         {
-            var assembly = new System.Reflection.AssemblyName(args.Name);
-            assemblyName = assembly.Name;
+            var name = new System.Reflection.AssemblyName(args.Name);
+            assemblyName = name.Name;
         }
         catch
         {

@@ -38,7 +38,7 @@ public partial class MainPage
             var reference = System.Runtime.Loader.AssemblyLoadContext.Default.LoadFromStream(s);
             MainApplication.Instance.MainMethod = MainApplication.Instance.CreateProgramMainFromAssembly(reference);
 
-            MainThread.BeginInvokeOnMainThread(() => ((dynamic)Platform.CurrentActivity!).TryRunMain());
+            MainThread.BeginInvokeOnMainThread(() => ((MainActivity)Platform.CurrentActivity!).TryRunMain());
         }).ContinueWith(t => Toaster.Show(t.Exception!.GetBaseException().Message, Android.Widget.ToastLength.Long), TaskContinuationOptions.OnlyOnFaulted);
     }
 }

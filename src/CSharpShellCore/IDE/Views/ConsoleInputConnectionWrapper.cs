@@ -19,8 +19,7 @@ public class ConsoleInputConnectionWrapper : InputConnectionWrapper
 
         try
         {
-            var reqi = new ExtractedTextRequest();
-            var selStart = GetExtractedText(reqi, 0)?.SelectionStart;
+            var selStart = GetExtractedText(new ExtractedTextRequest(), 0)?.SelectionStart;
 
             if (selStart <= DontDeleteBeforeIndex && selStart is not null) return true;
         }
